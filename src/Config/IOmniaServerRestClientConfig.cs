@@ -1,0 +1,7 @@
+namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Config
+{
+    public interface IOmniaServerRestClientConfig
+    {
+        string OmniaRestEndpoint { get; }
+    }
+}
