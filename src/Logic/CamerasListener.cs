@@ -49,12 +49,13 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
                 while (!token.IsCancellationRequested)
                 {
                     // This accept does not observe the token. Cancellation takes effect once
-                    // Dispose stops the listener, which raises ObjectDisposedException here.
+                    // Dispose stops the listener, which raises ObjectDisposedException or, on
+                    // this runtime, SocketException here.
                     var client = await server.AcceptTcpClientAsync().ConfigureAwait(false);
                     clientTasks.Add(HandleClientAsync(client, action, token));
                 }
             }
-            catch (ObjectDisposedException) when (token.IsCancellationRequested)
+            catch (Exception ex) when (token.IsCancellationRequested && (ex is ObjectDisposedException || ex is SocketException))
             {
                 Logger.Info("Server stopping due to cancellation request.");
             }

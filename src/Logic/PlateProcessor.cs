@@ -3,6 +3,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
     using Encryption;
     using Braroro.Elvovia.Libs.Encryption;
     using Braroro.Elvovia.TC.Libs.Abstractions.Logging;
+    using Braroro.Elvovia.TC.Omnia.TattileAdapter.DataModel;
     using System;
     using System.Linq;
     using System.Text;

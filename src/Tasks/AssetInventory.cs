@@ -175,10 +175,6 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tasks
                     // are skipped silently.
                     if (asset.DeviceKey == new DeviceKey(AssetType.LprCamera, "Tattile"))
                     {
-                        var response = e.Message as Response;
-                        if (response != null && response.Content is Asset && response.Status == ResponseStatusType.Success
-                            && response.Message == "OK")
-                        {
                             // Validation runs against the shared status store, so an asset whose
                             // ExternalKey is already there is rejected and nothing is sent for it.
                             if (ValidateRequest(RequestType.Insert, asset, out Exception ex))
@@ -214,7 +210,6 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tasks
                             {
                                 Logger.Warn($"Error procesing request {request.Type}. {ex.Message}");
                             }
-                        }
                     }
                 }
             }
