@@ -125,7 +125,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.DataModel
                    && !string.IsNullOrWhiteSpace( message.Date )
                    && !string.IsNullOrWhiteSpace( message.Time )
                    && !string.IsNullOrWhiteSpace( message.VehicleType ) 
-                   && message.ImageOcr.Length > 0 ;
+                   && message.ImageOcr?.Length > 0 ;
            
         }
         /// <summary>

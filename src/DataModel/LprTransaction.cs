@@ -76,7 +76,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.DataModel
             {
                 ex.Data.Add("Data invalid", errors);
             }
-            return ex != null;
+            return ex == null;
         }
 
     }

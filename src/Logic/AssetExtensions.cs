@@ -27,6 +27,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
             {
                 // A create needs no Uid, only well-formed parameters.
                 case RequestType.Create:
+                case RequestType.Insert:
                     if (!AreValid(asset.Parameters, out var createMessage))
                         errors.AppendLine(createMessage);
                     break;
