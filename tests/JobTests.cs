@@ -135,7 +135,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tests
             Assert.Equal( new[] { SampleType.LicensePlateText, SampleType.LicensePlateImage, SampleType.ContextImage }, violation.Samples.Select( s => s.Type.Type ) );
             Assert.NotEmpty( (string)violation.Samples[0].Value );
             Assert.Equal( Camera.OcrImage( Camera.Plate ), Camera.Decrypt( (byte[])violation.Samples[1].Value ) );
-            Assert.Equal( Camera.Encrypt( Camera.ContextImage ), Camera.Decrypt( (byte[])violation.Samples[2].Value ) );
+            Assert.Equal( Camera.ContextImage, Camera.Decrypt( (byte[])violation.Samples[2].Value ) );
             Assert.Empty( Read<LprTransactionLite>( adapter.Moi, "LPRTransactionLite" ) );
         }
 

@@ -68,8 +68,8 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
         public Measurement ConvertToViolation(MessageData data, Asset asset, DateTime timeStamp)
         {
             // Every sample must have a value, or an ArgumentException aborts the whole violation.
-            // So a violation needs the decrypted plate, the decrypted OCR image and a context
-            // image.
+            // So a violation needs the decrypted plate, the decrypted OCR image and the decrypted
+            // context image.
             return new Measurement()
             {
                 AssociatedAsset = asset.Uid,
@@ -104,7 +104,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
                   {
                       Origin = new DataSource(DataSourceType.Sampler, "TATTILE"),
                       Type = new SampleTypeInfo(SampleType.ContextImage),
-                      Value = this.imageProcessor.EncryptImageForSample(data.ImageCtx) ?? throw new ArgumentException("Context Image is null"),
+                      Value = this.imageProcessor.EncryptImageForSample(data.DecryptedContextImage) ?? throw new ArgumentException("Context Image is null"),
                       SampleTime = timeStamp,
                       Accuracy = 100,
                   },

@@ -97,6 +97,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tasks
             if (config.CheckViolationsEnabled && unit != null && message.CheckViolation(config.SignalToCheckForViolation) > 0)
             {
                 message.DecryptedOcrImage = imageProcessor.GetDecryptedOcrImage(unit, message.ImageOcr, message.DownloadFile);
+                message.DecryptedContextImage = imageProcessor.GetDecryptedContextImage(unit, message.ImageCtx, message.DownloadFile);
                 message.DecryptedPlate = plateProcessor.GetPlateRead(message);
                 lprTransactionSender.SendViolation(messageConverter.ConvertToViolation(message, unit, timeStamp));
             }
