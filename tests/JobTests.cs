@@ -93,7 +93,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tests
         }
 
         [Fact]
-        public async Task PlateTransaction_WithoutCameraIdIsRefused_AndAFailedSendIsBackedUp()
+        public async Task PlateTransaction_WithoutCameraIdIsRefused_AndAFailedSendIsBackedUp_ElseReported()
         {
             await using var adapter = new AdapterHost();
             adapter.Build();
@@ -109,6 +109,9 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tests
             Assert.Equal( "T1", Assert.Single( adapter.Get<IRepository<LprTransactionLite>>().GetAll() ).TransactionId );
             Assert.Empty( adapter.Get<IRepository<LprTransactionFull>>().GetAll() );
             Assert.Single( Read<LprTransactionFull>( adapter.Moi, "LPRTransactionFull" ) );
+            File.Delete( Path.Combine( adapter.Repository, "LprTransactionLite.json" ) );
+            Directory.CreateDirectory( Path.Combine( adapter.Repository, "LprTransactionLite.json" ) );
+            Assert.False( sender.SendTransaction( lpr ) );
         }
 
         [Fact]
@@ -199,6 +202,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tests
                           statuses.Take( 3 ).Select( s => (s.Items[0].AssociatedAsset, s.Items[0].Status) ) );
             var opened = ( await WaitFor<AlarmCollection>( unreachable.Topics, "Alarms" ) ).Single().Single();
             Assert.Equal( ("DU1", "DIAGNOSTIC", null, "TrafficOff"), (opened.AssociatedAsset, opened.Code, opened.EndTime, opened.Parameters[0].Value) );
+            Assert.All( statuses, s => Assert.Equal( DateTimeKind.Utc, s.Items[0].StatusTime.Kind ) );
             await unreachable.StopAsync();
 
             await using var answering = await new AdapterHost( unreachable.Folder ).StartAsync();

@@ -39,6 +39,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tests
         private class AlarmManager : IAlarmManagerClient
         {
             public bool Fail;
+            public Action DuringMerge;
             public readonly List<(List<Alarm> Alarms, string Queue)> Merged = new List<(List<Alarm>, string)>();
 
             public void Merge( IEnumerable<Alarm> alarms, string queue )
@@ -49,6 +50,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tests
                 }
 
                 Merged.Add( (alarms.ToList(), queue) );
+                DuringMerge?.Invoke();
             }
 
             public IEnumerable<Alarm> GetAlarmsToCloseCurrentOpenedAlarms( string assetUid, DateTime time ) => throw new NotSupportedException();
@@ -95,7 +97,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tests
         }
 
         [Fact]
-        public async Task OcrImage_IsDecryptedFromTheRecord_ElseDownloadedFromTheCameraFtp()
+        public async Task Images_AreDecryptedFromTheRecord_ElseDownloadedFromTheCameraFtp()
         {
             await using var adapter = new AdapterHost();
             adapter.Build();
@@ -105,6 +107,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tests
 
             Assert.Equal( Camera.OcrImage( "INLINE" ), images.GetDecryptedOcrImage( unit, Camera.Encrypt( Camera.OcrImage( "INLINE" ) ), "file.aes" ) );
             Assert.Null( downloader.Asked.File );
+            Assert.Equal( Camera.ContextImage, Camera.Decrypt( images.GetEncryptedContextImage( unit, Camera.Encrypt( Camera.ContextImage ), null ) ) );
             Assert.Equal( Camera.OcrImage( "FTP" ), images.GetDecryptedOcrImage( unit, new byte[] { 1, 2, 3 }, "2026-12-13/08/img.aes" ) );
             Assert.Equal( ("127.0.0.1", 2121, "camera", "2026-12-13/08/img.aes"),
                           (downloader.Asked.Connection.Url, downloader.Asked.Connection.Port, downloader.Asked.Connection.Username, downloader.Asked.File) );
@@ -158,10 +161,10 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tests
         }
 
         [Fact]
-        public async Task DetectorsCache_FindsUnitsByAddress_AndDetectorsByUnit()
+        public async Task DetectorsCache_FindsUnitsByAddress_AndDetectorsByUnit_AndReloadsWithoutEmptyingTheOldMap()
         {
             await using var adapter = new AdapterHost();
-            adapter.Build();
+            adapter.Build( null, "--DetectorsCache:EnableAdapterCache=false" );
             var cache = adapter.Get<IDetectorsCache>();
 
             Assert.Equal( ("DU1", "LPR1"), (cache.GetDetectorUnit( "127.0.0.1" ).Uid, cache.GetLicencePlateDetector( "127.0.0.1" ).Uid) );
@@ -170,6 +173,9 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tests
             Assert.Equal( "DU1-LANE2", cache.GetAssociatedDetector( 1, "2" ).Uid );
             Assert.Empty( cache.GetAssociatedDetectors( 99 ) );
             Assert.False( cache.HasDetectorsAssociated( 99 ) );
+            var loaded = cache.LoadDetectionUnits();
+            cache.LoadDetectionUnits();
+            Assert.Equal( "DU1", loaded["127.0.0.1"].Uid );
         }
 
         [Fact]
@@ -202,7 +208,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tests
         }
 
         [Fact]
-        public void AlarmCache_KeepsItsAlarmsWhenTheMergeFails_AndClearsThemOnceMerged()
+        public void AlarmCache_KeepsItsAlarmsWhenTheMergeFails_AndClearsThemOnceMerged_ButNotThoseAddedMeanwhile()
         {
             var manager = new AlarmManager { Fail = true };
             var cache = new AlarmCache( new AlarmTaskConfig { AlarmQueue = "Alarms" }, manager );
@@ -211,8 +217,9 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tests
             cache.Flush();
             Assert.Equal( 2, cache.GetAllCurrentAlarms().Count() );
             manager.Fail = false;
+            manager.DuringMerge = () => cache.SetAlarm( new Alarm { Uid = "A3" } );
             cache.Flush();
-            Assert.Empty( cache.GetAllCurrentAlarms() );
+            Assert.Equal( "A3", Assert.Single( cache.GetAllCurrentAlarms() ).Uid );
             var merged = Assert.Single( manager.Merged );
             Assert.Equal( "Alarms", merged.Queue );
             Assert.Equal( new[] { "A1", "A2" }, merged.Alarms.Select( a => a.Uid ) );

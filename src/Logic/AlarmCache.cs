@@ -43,14 +43,15 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
         {
             try
             {
-                // Snapshot first, so alarms enqueued during the merge are still counted by the
-                // snapshot or left for the next flush.
+                // Snapshot first, so alarms enqueued during the merge are left for the next flush.
                 var alarms = GetAllCurrentAlarms();
                 alarmManagerClient.Merge(alarms, config.AlarmQueue);
                 // Runs only after a successful merge, so a failed merge keeps the alarms for the
-                // next attempt. The clear also drops anything enqueued after the snapshot was
-                // taken.
-                Clear();
+                // next attempt. Only the snapshot's alarms, the oldest in the queue, are dequeued.
+                for (var i = alarms.Count(); i > 0; i--)
+                {
+                    alarmsInCurrentWindow.TryDequeue(out _);
+                }
                 Logger.Info($"{alarms.Count()} Alarms flushed.");
             }
             catch (Exception ex)

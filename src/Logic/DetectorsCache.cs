@@ -170,7 +170,6 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
         {
             lock (lockObj)
             {
-                detectionUnits?.Clear();
                 detectionUnits = null;
                 Logger.Error($"{trafficDetectors?.Count()} detectionUnits cleared ");
             }
@@ -241,7 +240,6 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
         {
             lock (lockObj)
             {
-                trafficDetectors?.Clear();
                 trafficDetectors = null;
                 Logger.Error($"{trafficDetectors?.Count()} deteectors cleared ");
             }
@@ -320,7 +318,6 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
         {
             lock (lockObj)
             {
-                licencePlateDetectors?.Clear();
                 licencePlateDetectors = null;
                 Logger.Error($"{licencePlateDetectors?.Count()} licence Plate Detectors cleared ");
             }

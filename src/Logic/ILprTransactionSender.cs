@@ -12,7 +12,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
         void SendViolation( Measurement measurement );
 
         /// <summary>
-        /// Returns whether the transaction was sent.
+        /// Returns whether the transaction was valid and each form was sent or backed up.
         /// </summary>
         bool SendTransaction( LprTransaction lpr );
     }

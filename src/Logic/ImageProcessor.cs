@@ -139,11 +139,11 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
             // Image content is already existing in TCP stream
             if (!imageCtx.IsNullOrEmpty())
             {
-                // EncryptContextImage catches its own exceptions. So a non-empty message image
-                // never reaches the download path, even when encryption fails.
+                // The message image is decrypted before it is re-encrypted, like the downloaded
+                // file. Only a decryption that throws falls through to the download path.
                 try
                 {
-                    return this.EncryptContextImage(imageCtx);
+                    return this.EncryptContextImage(this.aes.DecryptWithNoSalt(imageCtx));
                 }
                 catch (Exception e)
                 {

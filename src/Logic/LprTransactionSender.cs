@@ -123,15 +123,15 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
             }
 
             // The lite form is sent before the full form. Each form catches and logs its own
-            // errors, so a failure in one never stops the other. The method returns true even when
-            // every send fails.
-            this.SendTransaction(lpr, this.liteRepository);
-            this.SendTransaction(lpr, this.fullRepository);
+            // errors, so a failure in one never stops the other. The method returns false when
+            // either form failed with an error, so was neither sent nor backed up.
+            var liteHandled = this.SendTransaction(lpr, this.liteRepository);
+            var fullHandled = this.SendTransaction(lpr, this.fullRepository);
 
-            return true;
+            return liteHandled && fullHandled;
         }
 
-        private void SendTransaction<T>(LprTransaction lpr, IRepository<T> repository)
+        private bool SendTransaction<T>(LprTransaction lpr, IRepository<T> repository)
             where T : LprTransactionLite
         {
             try
@@ -162,10 +162,13 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
                         Logger.Warn($"{typeof(T).Name} with {model.PlateNumber} from camera {model.CameraId} not sent. Backup - data model bytes size {size}");
                     }
                 }
+
+                return true;
             }
             catch (Exception exc)
             {
                 Logger.Warn($"Error send {typeof(T).Name}. Camera Id:{lpr.CameraId}", exc);
+                return false;
             }
         }
 

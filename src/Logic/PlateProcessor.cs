@@ -118,11 +118,11 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
             {
                 return this.aesEncryption.DecryptStringWithSalt(plateHash, EncryptionKey, EncryptionSalt);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Every decryption failure surfaces as this one exception type, and the original
-                // error is not attached.
-                throw new InvalidOperationException("Cannot get plate read from PLATE_HASH received data");
+                // Every decryption failure surfaces as this one exception type, with the original
+                // error attached.
+                throw new InvalidOperationException("Cannot get plate read from PLATE_HASH received data", ex);
             }
         }
     }

@@ -227,8 +227,8 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tasks
         }
 
         /// <summary>
-        /// Unlike the unit status, these timestamps are sent as Clock.Now without conversion to
-        /// UTC, and no alarms are raised for detectors.
+        /// Like the unit status, these timestamps are sent in UTC; no alarms are raised for
+        /// detectors.
         /// </summary>
         private void SendDetectorDiagnosticStatus(WellKnownTrafficDetectorStatusType status, Asset asset, AssetType assetType)
         {
@@ -240,8 +240,8 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tasks
                     new DiagnosticStatus()
                     {
                         AssociatedAsset = asset.Uid,
-                        StatusTime = Clock.Now,
-                        LastUpdateTime = Clock.Now,
+                        StatusTime = Clock.Now.ToUniversalTime(),
+                        LastUpdateTime = Clock.Now.ToUniversalTime(),
                         Status = (int)status
                     }
                 }
