@@ -98,7 +98,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tests
             await using var adapter = new AdapterHost();
             adapter.Build();
             var sender = adapter.Get<ILprTransactionSender>();
-            var lpr = new LprTransaction { PlateNumber = "plate", TransctionId = "T1", DetectionDateTime = DateTime.Now };
+            var lpr = new LprTransaction { PlateNumber = "plate", TransactionId = "T1", DetectionDateTime = DateTime.Now };
 
             Assert.False( sender.SendTransaction( lpr ) );
             Assert.False( Directory.Exists( adapter.Moi ) );
@@ -123,7 +123,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tests
 
             var read = ( await WaitFor<MeasurementCollection>( adapter.Topics, "PlateReads" ) ).Single().Single();
             Assert.Equal( (MeasurementType.LicensePlateReadingEvent, "LPR1"), (read.Type, read.AssociatedAsset) );
-            Assert.Equal( Camera.Plate, adapter.Get<IPlateProcessor>().GetPlateReadFromPalteHashed( (string)read.Samples.Single().Value ) );
+            Assert.Equal( Camera.Plate, adapter.Get<IPlateProcessor>().GetPlateReadFromPlateHash( (string)read.Samples.Single().Value ) );
         }
 
         [Fact]

@@ -132,7 +132,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tests
         {
             var lpr = new LprTransaction
             {
-                CameraId = " 12", PlateNumber = "P", TransctionId = "T", DetectionDateTime = new DateTime( 2019, 4, 1, 6, 40, 0, DateTimeKind.Utc ),
+                CameraId = " 12", PlateNumber = "P", TransactionId = "T", DetectionDateTime = new DateTime( 2019, 4, 1, 6, 40, 0, DateTimeKind.Utc ),
                 ImageOcr = new byte[] { 1 }, EncryptedContextImage = new byte[] { 2 }, OrigPlateMaxX = 10, OrigPlateMaxY = 20, OrigPlateMinX = 1, OrigPlateMinY = 2,
             };
 
@@ -146,7 +146,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tests
             Assert.IsType<LprTransactionLite>( lpr.ToLprTransaction<LprTransactionLite>() );
 
             Assert.False( new LprTransaction().IsValid( out var missing ) );
-            Assert.Equal( new[] { "PlateNumber is empty.", "TransctionId is empty.", "CameraId is empty." }, (List<string>)missing.Data["Data invalid"] );
+            Assert.Equal( new[] { "PlateNumber is empty.", "TransactionId is empty.", "CameraId is empty." }, (List<string>)missing.Data["Data invalid"] );
         }
 
         [Fact]

@@ -101,7 +101,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.DataModel
             // as it is.
             result.DetectionDateTime = lpr.DetectionDateTime.ToUniversalTime();
             result.Confidence = lpr.Confidence;
-            result.TransactionId = lpr.TransctionId ?? string.Empty;
+            result.TransactionId = lpr.TransactionId ?? string.Empty;
             result.PlateImage = lpr.ImageOcr;
             result.PlateCoordinates = lpr.PlateCoordinates ?? string.Empty;
             result.PlateType = lpr.PlateType ?? string.Empty;

@@ -30,7 +30,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.DataModel
         public long OrigPlateMinX { get; set; }
         public long OrigPlateMinY { get; set; }
         public string Country { get; set; }
-        public string TransctionId { get; set; }
+        public string TransactionId { get; set; }
         public byte[] ImageOcr { get; set; }
         public byte[] EncryptedContextImage { get; set; }
         public int Confidence { get; set; }
@@ -55,9 +55,9 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.DataModel
                     errors.Add("PlateNumber is empty.");
             }
 
-            if (string.IsNullOrWhiteSpace(this.TransctionId))
+            if (string.IsNullOrWhiteSpace(this.TransactionId))
             {
-                errors.Add("TransctionId is empty.");
+                errors.Add("TransactionId is empty.");
             }
 
             if (string.IsNullOrWhiteSpace(this.CameraId))

@@ -26,6 +26,6 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
         /// <param name="data">The <see cref="MessageData"/> with the data retrieved from TCP connection.</param>
         /// <param name="asset">The asset to convert to.</param>
         /// <param name="timeStamp">The adjusted timestamp.</param>
-        Measurement ConvertoToPlateMeasurement( MessageData data, Asset asset, DateTime timeStamp );
+        Measurement ConvertToPlateMeasurement( MessageData data, Asset asset, DateTime timeStamp );
     }
 }

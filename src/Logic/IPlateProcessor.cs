@@ -20,7 +20,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
         /// Encrypts the provided plate number.
         /// </summary>
         /// <param name="plateNumber"> The plate number string. </param>
-        string EncryptPlaterForSample(string plateNumber);
+        string EncryptPlateForSample(string plateNumber);
 
         /// <summary>
         /// Gets the decrypted plate tag from the provided decrypted OCR image.
@@ -38,6 +38,6 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
         /// Gets the plate read from the plate hashed.
         /// </summary>
         /// <param name="plateHash"> The plate hash retreived from the NetUIO. </param>
-        string GetPlateReadFromPalteHashed( string plateHash );
+        string GetPlateReadFromPlateHash( string plateHash );
     }
 }

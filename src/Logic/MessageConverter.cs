@@ -42,7 +42,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
             return new LprTransaction()
             {
                 CameraId = asset.ExternalId,
-                TransctionId = Convert.ToBase64String(Guid.NewGuid().ToByteArray()).ToString(),
+                TransactionId = Convert.ToBase64String(Guid.NewGuid().ToByteArray()).ToString(),
                 DetectionDateTime = timeStamp,
                 OrigPlateMaxX = data.OrigPlateMaxX,
                 OrigPlateMaxY = data.OrigPlateMaxY,
@@ -84,7 +84,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
                       // consumers must decrypt each output with its matching scheme.
                       Origin = new DataSource(DataSourceType.Sampler, "TATTILE"),
                       Type = new SampleTypeInfo(SampleType.LicensePlateText),
-                      Value = this.plateProcessor.EncryptPlaterForSample(data.DecryptedPlate) ?? throw new ArgumentException("Decrypt plate is null"),
+                      Value = this.plateProcessor.EncryptPlateForSample(data.DecryptedPlate) ?? throw new ArgumentException("Decrypt plate is null"),
                       SampleTime = timeStamp,
                       Accuracy = 100,
                   },
@@ -119,7 +119,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
         /// <param name="asset">The asset param.</param>
         /// <param name="timeStamp">The timeStamp param.</param>
         /// <returns>Measurement type.</returns>
-        public Measurement ConvertoToPlateMeasurement(MessageData data, Asset asset, DateTime timeStamp)
+        public Measurement ConvertToPlateMeasurement(MessageData data, Asset asset, DateTime timeStamp)
         {
             // MeasurementTime comes from the local clock, while the sample time is converted to
             // UTC.

@@ -57,7 +57,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
         }
 
         /// <inheritdoc/>
-        public string EncryptPlaterForSample(string plateNumber)
+        public string EncryptPlateForSample(string plateNumber)
         {
             if (string.IsNullOrWhiteSpace(plateNumber))
             {
@@ -103,7 +103,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
                     throw new ArgumentException("Cannot get plate read from received data");
                 }
 
-                return this.GetPlateReadFromPalteHashed(data.PlateHash);
+                return this.GetPlateReadFromPlateHash(data.PlateHash);
             }
 
             // Url Configured, image would be downloaded according to the name from the frame
@@ -112,7 +112,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
         }
 
         /// <inheritdoc/>
-        public string GetPlateReadFromPalteHashed(string plateHash)
+        public string GetPlateReadFromPlateHash(string plateHash)
         {
             try
             {

@@ -86,7 +86,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tasks
 
             if (config.LprAssetCollection && reader != null && message.IsFullyAssetCollection())
             {
-                lprTransactionSender.SendLprAssetCollection(messageConverter.ConvertoToPlateMeasurement(message, reader, timeStamp));
+                lprTransactionSender.SendLprAssetCollection(messageConverter.ConvertToPlateMeasurement(message, reader, timeStamp));
             }
 
             if (reader != null && message.IsFully())
