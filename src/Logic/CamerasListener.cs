@@ -150,9 +150,9 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
                 }
                 // Field data is padded to 4 bytes as well. A size of 5 reads 8 bytes, and string
                 // fields trim the trailing NUL padding.
-                var dateSizeCorrect = ((dataSize + 4 - 1) / 4) * 4;
+                var paddedDataSize = ((dataSize + 4 - 1) / 4) * 4;
 
-                var dataArray = await ReceiveExactlyAsync(stream, dateSizeCorrect);
+                var dataArray = await ReceiveExactlyAsync(stream, paddedDataSize);
 
                 // Field codes come from config, not constants. An unknown code is still consumed,
                 // so the stream stays aligned. If two codes share a value, the first matching case
@@ -240,7 +240,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
 
                 // Each field costs 8 header bytes plus its padded data. If the sizes overshoot the
                 // block, the counter goes negative and the loop still stops.
-                remainingToRead -= 8 + dateSizeCorrect;
+                remainingToRead -= 8 + paddedDataSize;
             }
 
             // An exception from the consumer is logged and skipped, so one bad record does not

@@ -136,9 +136,9 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
         /// a matching detector are dropped. For example, transits on lanes 1, 1, 2 and 7, where
         /// only lanes 1 and 2 have detectors, give two measurements with values 2 and 1.
         /// </summary>
-        public List<Measurement> GetNotAggregatedMeasurements(List<Transit> measuremets, DateTime endPeriod, int detectionUnitId)
+        public List<Measurement> GetNotAggregatedMeasurements(List<Transit> transits, DateTime endPeriod, int detectionUnitId)
         {
-            return measuremets.GroupBy(d => d.LaneId)
+            return transits.GroupBy(d => d.LaneId)
                                 .Select(g => new { detectorMeasures = g.Count(), detector = GetAssociatedDetector(detectionUnitId, g.Key.ToString()) })
                                 .Where(d => d.detector != null)
                                 .Select(d =>
@@ -270,14 +270,14 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
                         // parameter, with the key compared case-insensitively, whose value as a
                         // string equals the unit Id. If two units share an Id, ToDictionary
                         // throws, and the catch below returns an empty map.
-                        var detectors2 = DetectionUnits.ToDictionary(d => d.Value.Id, _ =>
+                        var detectorsByUnit = DetectionUnits.ToDictionary(d => d.Value.Id, unit =>
                                                                     detectors.Where(x => x.Parameters.Any(d => d.Key.ToLower() == "detectionunitid"
                                                                                                             && d.Value != null
-                                                                                                            && d.Value.ToString() == _.Value.Id.ToString()))
+                                                                                                            && d.Value.ToString() == unit.Value.Id.ToString()))
                                                                             .ToArray());
 
-                        Logger.Info($"Total {AssetType.TrafficDevice} loaded: {detectors2.ToList().Select(p => p.Value.Count()).Count()}");
-                        return detectors2;
+                        Logger.Info($"Total {AssetType.TrafficDevice} loaded: {detectorsByUnit.ToList().Select(p => p.Value.Count()).Count()}");
+                        return detectorsByUnit;
 
                     }
                     catch (Exception ex)
@@ -295,14 +295,14 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
                         var detectors = statusMap.Asset.GetAll(AssetType.TrafficDevice)
                                             .ToList();
 
-                        var detectors2 = DetectionUnits.ToDictionary(d => d.Value.Id, _ =>
+                        var detectorsByUnit = DetectionUnits.ToDictionary(d => d.Value.Id, unit =>
                                                                     detectors.Where(x => x.Parameters.Any(d => d.Key.ToLower() == "detectionunitid"
                                                                                                             && d.Value != null
-                                                                                                            && d.Value.ToString() == _.Value.Id.ToString()))
+                                                                                                            && d.Value.ToString() == unit.Value.Id.ToString()))
                                                                             .ToArray());
 
-                        Logger.Info($"Total {AssetType.TrafficDevice} loaded: {detectors2.ToList().Select(p => p.Value.Count()).Count()}");
-                        return detectors2;
+                        Logger.Info($"Total {AssetType.TrafficDevice} loaded: {detectorsByUnit.ToList().Select(p => p.Value.Count()).Count()}");
+                        return detectorsByUnit;
 
                     }
                     catch (Exception ex)

@@ -41,9 +41,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
                     // Connect and download failures are both caught below and turned into a null
                     // result.
                     this.ftpClient.Connect(connection, 20000);
-                    var data = this.ftpClient.Download<byte[]>(remoteFilePath: fileName);
-
-                    return data;
+                    return this.ftpClient.Download<byte[]>(remoteFilePath: fileName);
                 }
                 catch (Exception)
                 {

@@ -139,8 +139,8 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
                 // T is constrained to LprTransactionLite, so the full model must derive from the
                 // lite one.
                 T model = lpr.ToLprTransaction<T>();
-                var serializedSize = Newtonsoft.Json.JsonConvert.SerializeObject(model);
-                int size = Encoding.UTF8.GetByteCount(serializedSize);
+                var serializedModel = Newtonsoft.Json.JsonConvert.SerializeObject(model);
+                int size = Encoding.UTF8.GetByteCount(serializedModel);
                 // 1048576 bytes is 1024 × 1024, i.e. 1 MiB of UTF-8 JSON. Oversized models are
                 // only warned about and are still sent.
                 if (size > 1048576)
@@ -196,8 +196,8 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
             // broker that was not created.
             if (disposing)
             {
-                (this.messageBroker as IDisposable)?.Dispose();
-                (this.messageBrokerMoi as IDisposable)?.Dispose();
+                this.messageBroker.Dispose();
+                this.messageBrokerMoi?.Dispose();
             }
 
             this.disposed = true;

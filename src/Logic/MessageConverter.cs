@@ -13,19 +13,19 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
     {
         private readonly IImageProcessor imageProcessor;
         private readonly IPlateProcessor plateProcessor;
-        private readonly Encryption.IAES AES;
+        private readonly Encryption.IAES aes;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="MessageConverter"/> class.
         /// </summary>
         /// <param name="imageProcessor">The imageProcessor param.</param>
         /// <param name="plateProcessor">The plateProcessor param.</param>
-        /// <param name="AES">The AES param.</param>
-        public MessageConverter(IImageProcessor imageProcessor, IPlateProcessor plateProcessor, Encryption.IAES AES)
+        /// <param name="aes">The aes param.</param>
+        public MessageConverter(IImageProcessor imageProcessor, IPlateProcessor plateProcessor, Encryption.IAES aes)
         {
             this.imageProcessor = imageProcessor ?? throw new ArgumentNullException(nameof(imageProcessor));
             this.plateProcessor = plateProcessor ?? throw new ArgumentNullException(nameof(plateProcessor));
-            this.AES = AES ?? throw new ArgumentNullException(nameof(AES));
+            this.aes = aes ?? throw new ArgumentNullException(nameof(aes));
         }
 
         /// <summary>
@@ -42,7 +42,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
             return new LprTransaction()
             {
                 CameraId = asset.ExternalId,
-                TransactionId = Convert.ToBase64String(Guid.NewGuid().ToByteArray()).ToString(),
+                TransactionId = Convert.ToBase64String(Guid.NewGuid().ToByteArray()),
                 DetectionDateTime = timeStamp,
                 OrigPlateMaxX = data.OrigPlateMaxX,
                 OrigPlateMaxY = data.OrigPlateMaxY,
@@ -53,8 +53,8 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
                 Country = data.PlateCountry,
                 TransactionDateTime = Clock.Now.ToUniversalTime(),
                 PlateNumber = !string.IsNullOrWhiteSpace(data.PlateString) ? this.plateProcessor.EncryptPlate(data.PlateString) : string.Empty,
-                ImageOcr = data.ImageOcr is null || data.ImageOcr.Length <= 1 ? null : this.AES.ImageAESEncryption(this.AES.DecryptWithNoSalt(data.ImageOcr)),
-                EncryptedContextImage = data.ImageCtx is null || data.ImageCtx.Length <= 1 ? null : this.AES.ImageAESEncryption(this.AES.DecryptWithNoSalt(data.ImageCtx)),
+                ImageOcr = data.ImageOcr is null || data.ImageOcr.Length <= 1 ? null : this.aes.ImageAESEncryption(this.aes.DecryptWithNoSalt(data.ImageOcr)),
+                EncryptedContextImage = data.ImageCtx is null || data.ImageCtx.Length <= 1 ? null : this.aes.ImageAESEncryption(this.aes.DecryptWithNoSalt(data.ImageCtx)),
             };
         }
 

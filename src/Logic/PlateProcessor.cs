@@ -75,10 +75,10 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Logic
             // The header length is a big-endian 16-bit value in bytes 4 and 5 (on a little-endian
             // host). For example, byte 4 = 0x01 and byte 5 = 0x2C give 300, so bytes 6 to 305 are
             // read. The image must hold at least 6 + length bytes.
-            var v = BitConverter.ToUInt16(new byte[2] { decryptedOcrImage[5], decryptedOcrImage[4] }, 0);
+            var headerLength = BitConverter.ToUInt16(new byte[2] { decryptedOcrImage[5], decryptedOcrImage[4] }, 0);
 
             // convert byte to string, split params
-            var parameters = Encoding.ASCII.GetString(decryptedOcrImage, 6, v).Split("\r\n").ToList();
+            var parameters = Encoding.ASCII.GetString(decryptedOcrImage, 6, headerLength).Split("\r\n").ToList();
             // The lines are KEY=VALUE pairs. The text after the first '=' of the S_PLATE_STRING
             // line is returned, or null when no such line exists.
             return parameters.Where(t => t.Split("=")[0] == "S_PLATE_STRING").FirstOrDefault()?.Split("=")[1];

@@ -35,7 +35,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tasks
         private readonly IJsonSerializer serializer;
         private readonly IOmniaServerRestClient omniaServerClient;
         private readonly IAssetSender assetSender;
-        private readonly ConcurrentDictionary<string, WellKnownDetectionUnitStatusType> diagnosticUntDiagnosticCache;
+        private readonly ConcurrentDictionary<string, WellKnownDetectionUnitStatusType> diagnosticUnitDiagnosticCache;
         /// <summary>
         /// Map of Detection Unit identifiers and its DMS detector channels.
         /// </summary>
@@ -43,7 +43,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tasks
         /// <summary>
         /// Cache of Detection Unit.
         /// </summary>
-        protected List<Asset> detectionunitsCache = new List<Asset>();
+        protected List<Asset> detectionUnitsCache = new List<Asset>();
         private readonly Dictionary<AssetType, List<AssetType>> childrenAssetToRemove = new Dictionary<AssetType, List<AssetType>>
         {
             { AssetType.LprCamera,new List<AssetType> { AssetType.LprDector} }
@@ -65,19 +65,19 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tasks
         /// <param name="messageConverter">The message converter.</param>
         /// <param name="mapper">The mapper.</param>
         /// <param name="serializer">The serializer.</param>
-        /// <param name="diagnosticUntDiagnosticCache">The diagnostic unit diagnostic cache.</param>
+        /// <param name="diagnosticUnitDiagnosticCache">The diagnostic unit diagnostic cache.</param>
         /// <param name="statusMap">The status map.</param>
         /// <exception cref="ArgumentNullException"></exception>
         public AssetInventory(IMessageBroker messageBroker, IAssetInventoryConfig config,
             IOmniaServerRestClient omniaServerClient, IAssetSender assetSender,
             IMessageConverter messageConverter, IMapperResolver mapper, IJsonSerializer serializer,
-            ConcurrentDictionary<string, WellKnownDetectionUnitStatusType> diagnosticUntDiagnosticCache,
+            ConcurrentDictionary<string, WellKnownDetectionUnitStatusType> diagnosticUnitDiagnosticCache,
             IStatusMap statusMap)
         {
             this.messageBroker = messageBroker ?? throw new ArgumentNullException(nameof(messageBroker));
             this.config = config ?? throw new ArgumentNullException(nameof(config));
             this.omniaServerClient = omniaServerClient ?? throw new ArgumentNullException(nameof(omniaServerClient));
-            this.diagnosticUntDiagnosticCache = diagnosticUntDiagnosticCache ?? throw new ArgumentNullException(nameof(diagnosticUntDiagnosticCache));
+            this.diagnosticUnitDiagnosticCache = diagnosticUnitDiagnosticCache ?? throw new ArgumentNullException(nameof(diagnosticUnitDiagnosticCache));
             this.messageConverter = messageConverter ?? throw new ArgumentNullException(nameof(messageConverter));
             this.assetSender = assetSender ?? throw new ArgumentNullException(nameof(assetSender));
             this.statusMap = statusMap ?? throw new ArgumentNullException(nameof(statusMap));
@@ -182,9 +182,9 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tasks
                                 GetAssets();
 
                                 // This is the cache list itself, not a copy, so the Add below also
-                                // puts the requested asset into detectionunitsCache until the next
+                                // puts the requested asset into detectionUnitsCache until the next
                                 // GetAssets replaces it.
-                                List<Asset> assets = detectionunitsCache;
+                                List<Asset> assets = detectionUnitsCache;
 
                                 assets.Add(asset);
 
@@ -228,7 +228,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tasks
             // to the same cache.
             GetAssets();
 
-            var units = detectionunitsCache;
+            var units = detectionUnitsCache;
 
             // When the store holds no Tattile cameras, the method returns early and sends no list
             // to the server.
@@ -270,9 +270,9 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tasks
         {
             // Clear empties the previous list instance, so any code still holding that reference
             // sees it empty. Reassigning then puts a fresh list in the field.
-            detectionunitsCache.Clear();
+            detectionUnitsCache.Clear();
 
-            detectionunitsCache = LoadDetectionUnits();
+            detectionUnitsCache = LoadDetectionUnits();
         }
 
         /// <summary>

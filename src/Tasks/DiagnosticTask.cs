@@ -38,7 +38,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tasks
         /// Shared by injection and keyed by detector Uid; holds the last detection unit status seen
         /// for each detector, overwritten on every ping result.
         /// </summary>
-        private readonly ConcurrentDictionary<string, WellKnownDetectionUnitStatusType> diagnosticUntDiagnosticCache;
+        private readonly ConcurrentDictionary<string, WellKnownDetectionUnitStatusType> diagnosticUnitDiagnosticCache;
 
         private const string DIAGNOSTIC_ALARM_CODE = "DIAGNOSTIC";
         private const string DIAGNOSTIC_ALARM_DESCRIPTION = "Generic DIAGNOSTIC Alarm";
@@ -49,13 +49,13 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tasks
         #region Constructors
 
         public DiagnosticTask(IMessageBroker messageBroker, IDiagnosticTaskConfig config, IOmniaServerRestClient omniaServerClient, IDetectorsCache detectorsCache,
-                             IAlarmManagerClient alarmManagerClient, IAlarmCache alarmCache, ConcurrentDictionary<string, WellKnownDetectionUnitStatusType> diagnosticUntDiagnosticCache)
+                             IAlarmManagerClient alarmManagerClient, IAlarmCache alarmCache, ConcurrentDictionary<string, WellKnownDetectionUnitStatusType> diagnosticUnitDiagnosticCache)
         {
             this.messageBroker = messageBroker ?? throw new ArgumentNullException(nameof(messageBroker));
             this.config = config ?? throw new ArgumentNullException(nameof(config));
             this.omniaServerClient = omniaServerClient ?? throw new ArgumentNullException(nameof(omniaServerClient));
             this.detectorsCache = detectorsCache ?? throw new ArgumentNullException(nameof(detectorsCache));
-            this.diagnosticUntDiagnosticCache = diagnosticUntDiagnosticCache ?? throw new ArgumentNullException(nameof(diagnosticUntDiagnosticCache));
+            this.diagnosticUnitDiagnosticCache = diagnosticUnitDiagnosticCache ?? throw new ArgumentNullException(nameof(diagnosticUnitDiagnosticCache));
             this.alarmManagerClient = alarmManagerClient ?? throw new ArgumentNullException(nameof(alarmManagerClient));
             this.alarmCache = alarmCache ?? throw new ArgumentNullException(nameof(alarmCache));
         }
@@ -103,7 +103,7 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tasks
                 {
                     foreach (var detector in detectors)
                     {
-                        diagnosticUntDiagnosticCache.AddOrUpdate(detector.Uid, detUnitStatus);
+                        diagnosticUnitDiagnosticCache.AddOrUpdate(detector.Uid, detUnitStatus);
                         var trafficDtStatus = WellKnownTrafficDetectorStatusType.Unknown;
                         // Detectors mirror their unit: Offline when the unit is off, Idle when it
                         // answers. Unknown is only reachable if the unit status mapping above

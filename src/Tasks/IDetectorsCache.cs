@@ -64,9 +64,9 @@ namespace Braroro.Elvovia.TC.Omnia.TattileAdapter.Tasks
         /// <summary>
         /// Gets not aggregated measurements from the reserve backup.
         /// </summary>
-        /// <param name="measuremets"> The transits to aggregate. </param>
+        /// <param name="transits"> The transits to aggregate. </param>
         /// <param name="endPeriod"> The end of the period. </param>
         /// <param name="detectionUnitId"> The detection unit's id. </param>
-        List<Measurement> GetNotAggregatedMeasurements( List<Transit> measuremets, DateTime endPeriod, int detectionUnitId );
+        List<Measurement> GetNotAggregatedMeasurements( List<Transit> transits, DateTime endPeriod, int detectionUnitId );
     }
 }
